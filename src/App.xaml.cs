@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace XmlSigner;
+
+public partial class App : Application
+{
+}
