@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Formats.Asn1;
+using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;

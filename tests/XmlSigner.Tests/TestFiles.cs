@@ -1,0 +1,26 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+namespace XmlSigner.Tests;
+
+/// <summary>A temp folder with a sample XML file and a self-signed signing certificate.</summary>
+public sealed class TestFiles : IDisposable
+{
+    public string Folder { get; } = Directory.CreateTempSubdirectory("xmlsigner-").FullName;
+
+    public string Input => Path.Combine(Folder, "racun.xml");
+
+    public TestFiles() =>
+        File.WriteAllText(Input, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Racun broj=\"7\">\n  <Iznos>125.00</Iznos>\n</Racun>\n");
+
+    public string PathOf(string name) => Path.Combine(Folder, name);
+
+    public static X509Certificate2 RsaCertificate(string cn = "Test Potpisnik")
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest($"CN={cn}, O=Test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+    }
+
+    public void Dispose() => Directory.Delete(Folder, recursive: true);
+}
