@@ -21,6 +21,10 @@ namespace XmlSigner.Services
     /// </summary>
     internal sealed class XadesSignedXml : SignedXml
     {
+        // Signing and validation both create this class, so ECDSA-SHA256 is known to either.
+        static XadesSignedXml() =>
+            CryptoConfig.AddAlgorithm(typeof(EcdsaSha256SignatureDescription), EcdsaSha256SignatureDescription.Url);
+
         public XadesSignedXml(XmlDocument doc) : base(doc) { }
 
         /// <summary>

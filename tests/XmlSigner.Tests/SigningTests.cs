@@ -44,6 +44,19 @@ public class SigningTests : IDisposable
     }
 
     [Fact]
+    public async Task EcdsaCertificateSignsXadesBesAndValidates()
+    {
+        var output = _files.PathOf("ecdsa.xml");
+        await _signer.SignXmlFile(_files.Input, output, TestFiles.EcdsaCertificate(), useXades: true);
+
+        var sig = Assert.Single(_validator.Validate(output).Signatures);
+
+        Assert.True(sig.IsSignatureValid, sig.Error);
+        Assert.Equal("XAdES-BES", sig.SignatureType);
+        Assert.Equal("ECDSA-SHA256", sig.SignatureAlgorithmShort);
+    }
+
+    [Fact]
     public async Task SignedFileGetsASecondSignatureAndBothValidate()
     {
         var once = _files.PathOf("once.xml");
