@@ -17,6 +17,9 @@ public partial class MainWindow : Window
             // InitializeComponent returns; if it were assigned later, profile selection would not
             // reach the PasswordBox.
             vm.SyncPasswordBox = pwd => TsaPasswordBox.Password = pwd;
+            // The last used profile was selected in the view model's constructor, before the
+            // callback existed, so its password is pushed to the box here.
+            TsaPasswordBox.Password = vm.TsaPassword;
         }
     }
 
