@@ -118,7 +118,7 @@ namespace XmlSigner.Services
             signedXml.SignedInfo.SignatureMethod        =
                 privateKey is RSA
                     ? SignedXml.XmlDsigRSASHA256Url
-                    : "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha256";
+                    : EcdsaSha256SignatureDescription.Url;
 
             // Reference 1 — enveloped signature transform + exclusive C14N, SHA-256 digest
             var reference = new Reference { Uri = "", DigestMethod = SignedXml.XmlDsigSHA256Url };
