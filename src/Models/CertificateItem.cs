@@ -52,7 +52,7 @@ public class CertificateItem
         {
             try
             {
-                var rsa = Certificate.GetRSAPublicKey();
+                using var rsa = Certificate.GetRSAPublicKey();
                 return rsa != null ? "RSA" : "ECDSA";
             }
             catch

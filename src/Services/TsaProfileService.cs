@@ -79,15 +79,15 @@ namespace XmlSigner.Services
                 });
             }
 
-            Save();
-            return true;
+            // False when the settings file cannot be written; the profile then lives only in memory.
+            return Save();
         }
 
-        public void DeleteUserProfile(string name)
+        public bool DeleteUserProfile(string name)
         {
             // Removes every user profile with that name; built-in profiles are never affected.
             _settings.UserProfiles.RemoveAll(p => p.Name == name);
-            Save();
+            return Save();
         }
 
         public string? LastUsedProfileName
@@ -117,16 +117,17 @@ namespace XmlSigner.Services
             catch { _settings = new Settings(); }
         }
 
-        private void Save()
+        private bool Save()
         {
             try
             {
                 var opts = new JsonSerializerOptions { WriteIndented = true };
-                // Write failures are swallowed, so changes live only in memory until the next
+                // A write failure returns false, so changes live only in memory until the next
                 // successful save.
                 File.WriteAllText(SettingsFile, JsonSerializer.Serialize(_settings, opts));
+                return true;
             }
-            catch { /* ignore write failures */ }
+            catch { return false; }
         }
     }
 }

@@ -101,9 +101,8 @@ namespace XmlSigner.Services
             string sigId  = $"Signature-{sigIndex}";
             string propsId = $"xades-signed-props-{sigIndex}";
 
-            // Clone the document for signing: removes any existing ds:Signature elements so
-            // that our GetIdElement override only ever needs to search the one element we care
-            // about (ours), avoiding double-detection via ChildNodes + ObjectList.
+            // Clone the document for signing; existing ds:Signature elements stay in it, so the
+            // new signature covers them and the enveloped transform removes only its own.
             var signingDoc = CreateSigningDocument(xmlDoc);
             var signedXml  = new XadesSignedXml(signingDoc);
             signedXml.Signature.Id    = sigId;
@@ -181,9 +180,7 @@ namespace XmlSigner.Services
         }
 
         /// <summary>
-        /// Returns a copy of the document with all existing ds:Signature elements removed.
-        /// Signing on this clean copy ensures GetIdElement only ever needs to search the
-        /// one Signature element we're about to attach, which prevents double-detection.
+        /// Returns a copy of the document, existing ds:Signature elements included, to sign on.
         /// </summary>
         private static XmlDocument CreateSigningDocument(XmlDocument original)
         {
@@ -195,22 +192,6 @@ namespace XmlSigner.Services
 
             var clone = new XmlDocument { PreserveWhitespace = true };
             clone.Load(ms);
-
-            var nsmgr = new XmlNamespaceManager(clone.NameTable);
-            nsmgr.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");
-
-            var sigNodes = clone.SelectNodes("//ds:Signature", nsmgr);
-            if (sigNodes != null)
-            {
-                // Materialise the node list first — removing nodes while iterating a live
-                // XmlNodeList can throw InvalidOperationException (collection modified).
-                var toRemove = new System.Collections.Generic.List<XmlNode>(sigNodes.Count);
-                foreach (XmlNode node in sigNodes)
-                    toRemove.Add(node);
-
-                foreach (XmlNode node in toRemove)
-                    node.ParentNode?.RemoveChild(node);
-            }
 
             return clone;
         }
@@ -287,7 +268,11 @@ namespace XmlSigner.Services
             // Takes the last SignatureValue in document order, which is the one just appended to
             // the root element.
             var sigValueNode = sigValueNodes[sigValueNodes.Count - 1]!;
-            byte[] sigBytes    = Convert.FromBase64String(sigValueNode.InnerText.Trim());
+            // The imprint covers the ds:SignatureValue element in the declared inclusive C14N.
+            var c14n = new XmlDsigC14NTransform();
+            c14n.LoadInput(sigValueNode.SelectNodes(
+                "descendant-or-self::node()|descendant-or-self::*/@*|descendant-or-self::*/namespace::*")!);
+            byte[] sigBytes    = ((MemoryStream)c14n.GetOutput(typeof(Stream))).ToArray();
             byte[] tsaRequest  = BuildTimestampRequest(sigBytes);
             byte[] tsaToken    = await FetchTimestampToken(tsa, tsaRequest);
 
@@ -310,8 +295,7 @@ namespace XmlSigner.Services
 
             var canonMethod = xmlDoc.CreateElement("ds", "CanonicalizationMethod",
                                                    "http://www.w3.org/2000/09/xmldsig#");
-            // Declares inclusive C14N for the timestamp, while the message imprint hashes the
-            // decoded SignatureValue bytes.
+            // Inclusive C14N, as used for the message imprint of the SignatureValue element.
             canonMethod.SetAttribute("Algorithm", "http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
             sigTs.AppendChild(canonMethod);
 
@@ -334,8 +318,7 @@ namespace XmlSigner.Services
 
         private static byte[] BuildTimestampRequest(byte[] dataToHash)
         {
-            // The imprint is the SHA-256 of the raw signature value bytes, not of their Base64
-            // text.
+            // The imprint is the SHA-256 of the canonical SignatureValue element.
             byte[] hash = SHA256.HashData(dataToHash);
 
             // TimeStampReq ::= SEQUENCE {

@@ -10,7 +10,7 @@ namespace XmlSigner.Services;
 
 /// <summary>
 /// Validira digitalne potpise unutar XML dokumenata (XMLDSig i XAdES).
-/// Svaki potpis se validira izolirano iz kopije dokumenta.
+/// Svaki potpis se validira na kopiji dokumenta bez potpisa dodanih nakon njega.
 /// </summary>
 public class XmlValidationService
 {
@@ -150,7 +150,7 @@ public class XmlValidationService
     }
 
     /// <summary>
-    /// Kreira izolirani klon dokumenta s jednim potpisom.
+    /// Kreira klon dokumenta kakav je bio pri potpisivanju: bez potpisa koji slijede traženi.
     /// </summary>
     private static (XmlDocument isolatedDoc, XmlElement sigElement) CreateIsolatedDocument(
         XmlDocument xmlDoc, int index)
@@ -176,7 +176,7 @@ public class XmlValidationService
         {
             if (k == index - 1)
                 cloneSigElement = cloneSigNodes[k] as XmlElement;
-            else if (cloneSigNodes[k] != null)
+            else if (k > index - 1 && cloneSigNodes[k] != null)
                 toRemove.Add(cloneSigNodes[k]!);
         }
 
@@ -215,7 +215,7 @@ public class XmlValidationService
         if (tsNode != null)
         {
             var encTsElement = tsNode.SelectSingleNode("xades:EncapsulatedTimeStamp", nsm)
-                            ?? tsNode.SelectSingleNode("xades:EncapsulatedTimeStamp");
+                            ?? tsNode.SelectSingleNode("*[local-name()='EncapsulatedTimeStamp']");
 
             var encTsText = encTsElement?.InnerText;
             if (encTsText != null && encTsText.Length > 0)

@@ -169,10 +169,17 @@ public class MainViewModel : BaseViewModel
             Username = string.IsNullOrWhiteSpace(TsaUsername) ? null : TsaUsername,
             Password = string.IsNullOrWhiteSpace(TsaPassword) ? null : TsaPassword,
         };
-        _tsaService.SaveUserProfile(profile);
+        if (!_tsaService.SaveUserProfile(profile))
+            System.Windows.MessageBox.Show(
+                $"Profil nije moguće zapisati u datoteku:\n{settingsPath}\n\nVrijedi samo do zatvaranja programa.",
+                "Pohrana TSA profila",
+                System.Windows.MessageBoxButton.OK,
+                System.Windows.MessageBoxImage.Warning);
         RefreshTsaProfiles();
-        // Lookup uses the trimmed name, matching what was saved; setting the property reloads the
+        // Lookup uses the trimmed name, matching what was saved; the field is cleared first, since
+        // the refresh already holds the saved profile there, so setting the property reloads the
         // fields with the stored values.
+        _selectedTsaProfile = null;
         SelectedTsaProfile = TsaProfiles.FirstOrDefault(p => p.Name == profile.Name);
         OnPropertyChanged(nameof(CanDeleteTsaProfile));
     }
@@ -189,7 +196,12 @@ public class MainViewModel : BaseViewModel
             System.Windows.MessageBoxButton.YesNo,
             System.Windows.MessageBoxImage.Question);
         if (confirm != System.Windows.MessageBoxResult.Yes) return;
-        _tsaService.DeleteUserProfile(name);
+        if (!_tsaService.DeleteUserProfile(name))
+            System.Windows.MessageBox.Show(
+                $"Brisanje nije moguće zapisati u datoteku settings.json.\nProfil \"{name}\" vratit će se pri idućem pokretanju.",
+                "Brisanje TSA profila",
+                System.Windows.MessageBoxButton.OK,
+                System.Windows.MessageBoxImage.Warning);
         RefreshTsaProfiles();
         // After deletion the first profile is selected, not a neighbour of the deleted one.
         SelectedTsaProfile = TsaProfiles.FirstOrDefault();

@@ -1,3 +1,5 @@
+using System.Security.Cryptography.Xml;
+using System.Xml;
 using XmlSigner.Services;
 
 namespace XmlSigner.Tests;
@@ -70,6 +72,13 @@ public class SigningTests : IDisposable
         Assert.All(result.Signatures, s => Assert.True(s.IsSignatureValid, s.Error));
         Assert.Equal(new[] { "Prvi", "Drugi" }, result.Signatures.Select(s => s.SignerSubjectCN));
         Assert.Contains("Id=\"Signature-2\"", File.ReadAllText(twice));
+        // The second signature covers the file as it was signed, first signature included, so
+        // any XMLDSig verifier accepts it in the finished file.
+        var doc = new XmlDocument { PreserveWhitespace = true };
+        doc.Load(twice);
+        var last = new SignedXml(doc);
+        last.LoadXml((XmlElement)doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[1]!);
+        Assert.True(last.CheckSignature());
         // Self-signed test certificates are not trusted, so both are valid with a warning.
         Assert.Equal("POTPISI S UPOZORENJIMA", result.AggregateStatusText);
     }

@@ -63,4 +63,18 @@ public class TsaProfileServiceTests
 
         Assert.Equal("Drugi", Assert.Single(UserProfiles(new TsaProfileService())).Name);
     }
+
+    [Fact]
+    public void ProfileThatCannotBeWrittenIsReportedAsNotSaved()
+    {
+        // A folder in the settings file's place makes every write fail.
+        Directory.CreateDirectory(SettingsFile);
+        try
+        {
+            var service = new TsaProfileService();
+
+            Assert.False(service.SaveUserProfile(new TsaProfile { Name = "Lokalni", Url = "http://tsa/" }));
+        }
+        finally { Directory.Delete(SettingsFile); }
+    }
 }
