@@ -430,9 +430,9 @@ public class MainViewModel : BaseViewModel
         System.Windows.Input.CommandManager.InvalidateRequerySuggested();
         try
         {
-            // The certificate is embedded for both XAdES levels and left out only for plain
-            // XMLDSig.
-            bool embedCert = _signatureLevel != SignatureLevel.XmlDsig;
+            // Both XAdES levels add the qualifying properties; the certificate is in KeyInfo at
+            // every level.
+            bool useXades = _signatureLevel != SignatureLevel.XmlDsig;
             TsaProfile? tsaProfile = null;
 
             if (_signatureLevel == SignatureLevel.XadesT)
@@ -455,7 +455,7 @@ public class MainViewModel : BaseViewModel
             }
 
             await _signingService.SignXmlFile(InputFilePath, OutputFilePath, SelectedCertificate!.Certificate,
-                                              embedCert, tsaProfile);
+                                              useXades, tsaProfile);
             var levelLabel = _signatureLevel switch
             {
                 SignatureLevel.XadesBes => "XAdES-BES",
