@@ -456,13 +456,7 @@ public class MainViewModel : BaseViewModel
 
             await _signingService.SignXmlFile(InputFilePath, OutputFilePath, SelectedCertificate!.Certificate,
                                               useXades, tsaProfile);
-            var levelLabel = _signatureLevel switch
-            {
-                SignatureLevel.XadesBes => "XAdES-BES",
-                SignatureLevel.XadesT   => "XAdES-T",
-                _                       => "XMLDSig",
-            };
-            SignStatus = $"XML uspješno potpisan ({levelLabel}) i sačuvan:\n{OutputFilePath}";
+            SignStatus = $"XML uspješno potpisan ({SignatureLevelLabel}) i sačuvan:\n{OutputFilePath}";
             SignSuccess = true;
         }
         catch (Exception ex)
